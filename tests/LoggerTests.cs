@@ -17,7 +17,7 @@ using Utils = TelteFen.Tools.BasicAuthenticatedHttpClient.Utils;
 public class LoggerTests : ILogEventSink
 {
     readonly List<LogEvent> events = new List<LogEvent>();
-    public void Emit(LogEvent logEvent) => events.Add(logEvent);
+    void ILogEventSink.Emit(LogEvent logEvent) => events.Add(logEvent);
 
     [Fact]
     public void LogLevelChangeLowersTheLoggersLevel()

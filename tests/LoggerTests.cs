@@ -57,7 +57,7 @@ public class LoggerTests : ILogEventSink
         Assert.Equal(first, tag(2));
     }
 
-    // Answers the first request to a free port on 127.0.0.1 with the request and its body.
+    // Listens on a free port of 127.0.0.1 while send posts to it; returns the first request and its body.
     static async Task<(HttpListenerRequest, string)> Receive(Func<string, Task> send)
     {
         var free = new TcpListener(IPAddress.Loopback, 0);
@@ -124,6 +124,7 @@ public class LoggerTests : ILogEventSink
         using (var saved = new MemoryStream())
         {
             bitmap.Save(saved, jpeg, null);
+            saved.Position = 0;
             Assert.Equal(ImageFormat.Jpeg, Image.FromStream(saved).RawFormat);
         }
         Assert.Null(Utils.GetEncoder(new ImageFormat(Guid.NewGuid())));

@@ -60,10 +60,9 @@ namespace TelteFen.Tools
                 Image img = null;
                 // Only the text after the first comma is decoded; if the string does not match,
                 // the data group is empty and FromBase64String yields no bytes, so Bitmap throws.
-                using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(System.Convert.FromBase64String(Regex.Match(dataURI, @"data:image/(?<type>.+?),(?<data>.+)").Groups["data"].Value)))
-                {
-                    img = new Bitmap(memoryStream);
-                }
+                // The stream stays open: the Bitmap may read from it for as long as it lives.
+                System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(System.Convert.FromBase64String(Regex.Match(dataURI, @"data:image/(?<type>.+?),(?<data>.+)").Groups["data"].Value));
+                img = new Bitmap(memoryStream);
                 return img;
             }
 
@@ -105,7 +104,7 @@ namespace TelteFen.Tools
         /// </summary>
         public BasicAuthenticatedHttpClient(string apiKey)
         {
-            // The key is also kept in a field because Configure adds the same header again from
+            // The key is also kept in a field because Configure sets the same header again from
             // it.
             this._apiKey = apiKey;
             httpClient = new HttpClient();
@@ -120,6 +119,7 @@ namespace TelteFen.Tools
         public void Configure(IConfiguration configuration)
         {
             //no need for a special configuration for this simple example
+            httpClient.DefaultRequestHeaders.Remove("ApiKey");
             httpClient.DefaultRequestHeaders.Add("ApiKey", this._apiKey);
         }
 

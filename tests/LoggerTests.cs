@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -85,7 +86,8 @@ public class LoggerTests : ILogEventSink
     {
         var (request, body) = await Receive(async uri =>
         {
-            using (var log = new LoggerConfiguration().WriteTo.Http(uri, queueLimitBytes: null, httpClient: new BasicAuthenticatedHttpClient("key")).CreateLogger())
+            using (var log = new LoggerConfiguration().WriteTo.Http(uri, queueLimitBytes: null, httpClient: new BasicAuthenticatedHttpClient("key"),
+                configuration: new ConfigurationBuilder().Build()).CreateLogger())
                 log.Information("Hello {Name}", "ticket");
         });
         Assert.Equal("application/json", request.ContentType);

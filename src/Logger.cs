@@ -57,13 +57,11 @@ namespace TelteFen.Tools
 
             public static Image DataURI_Image(string dataURI)
             {
-                Image img = null;
                 // Only the text after the first comma is decoded; if the string does not match,
                 // the data group is empty and FromBase64String yields no bytes, so Bitmap throws.
                 // The stream stays open: the Bitmap may read from it for as long as it lives.
                 System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(System.Convert.FromBase64String(Regex.Match(dataURI, @"data:image/(?<type>.+?),(?<data>.+)").Groups["data"].Value));
-                img = new Bitmap(memoryStream);
-                return img;
+                return new Bitmap(memoryStream);
             }
 
 
